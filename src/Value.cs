@@ -1,0 +1,39 @@
+using System;
+
+namespace RemoteDisplay
+{
+    class Value
+    {
+        int v;
+        const int v_max = 65535;
+
+        public Value(int val)
+        {
+            v = val;
+        }
+
+        public static Value operator +(Value v1, Value v2)
+        {
+
+            // The remainder is by 65535, not 65536, so 65535 + 1 gives 1, and subtraction can
+            // leave a negative result.
+            int i = (v1.v + v2.v) % v_max;
+            return new Value(i);
+        }
+
+        public static Value operator -(Value v1, Value v2)
+        {
+
+            int i = (v1.v - v2.v) % v_max;
+            return new Value(i);
+        }
+
+        /// <summary>
+        /// Both views use only the low 16 bits: 65535 reads as -1 signed and 65535 unsigned.
+        /// </summary>
+        public int Signed { get { return (Int16)v; } }
+        public int Unsigned { get { return (UInt16)v; } }
+
+    }
+
+}
