@@ -27,8 +27,8 @@ namespace RemoteDisplay
         internal const ushort RANDOM_HI = 33;
         internal const ushort SYSTEM_TIMER_LO = 34;
         /// <summary>
-        /// Registers 34 and 35 hold the elapsed milliseconds of the run loop's stopwatch, split
-        /// into low and high 16-bit halves.
+        /// Registers 34 and 35 hold the milliseconds since the last reset, split into low and high
+        /// 16-bit halves.
         /// </summary>
         internal const ushort SYSTEM_TIMER_HI = 35;
         // Internal registers
@@ -110,6 +110,7 @@ namespace RemoteDisplay
         private bool _wait;
         private System.Timers.Timer _timesliceTimer;
         private AutoResetEvent _timesliceWait;
+        private Stopwatch _sinceReset;
 
         public VM()
         {
@@ -272,6 +273,7 @@ namespace RemoteDisplay
 
             SetRegister(SYSTEM_TIMER_LO, 0);
             SetRegister(SYSTEM_TIMER_HI, 0);
+            _sinceReset = Stopwatch.StartNew();
             this.PMMC.Gfx.ScreenMode(2);
             this.PMMC.Gfx.Cls();
             this.PMMC.system.reset();
@@ -351,14 +353,12 @@ namespace RemoteDisplay
                 }
                 // update System timer and handle interrupts
                 Register oldTime = GetRegister(SYSTEM_TIMER_LO);
-                // The timer is measured from the stopwatch, and that stopwatch also restarts every
-                // 100 ms, so the value falls back toward 0. In that case the 16-bit difference
-                // passed to countDownAllTimers is negative.
-                long newTime  =sw.ElapsedMilliseconds;
+                // The step is taken in 16 bits, so it stays right when the low word wraps.
+                long newTime  =_sinceReset.ElapsedMilliseconds;
                 SetRegister(SYSTEM_TIMER_HI,(ushort)((newTime >> 16) & 0xFFFF));
                 SetRegister(SYSTEM_TIMER_LO,(ushort)(newTime & 0xFFFF));
                 if(GetRegister(SYSTEM_TIMER_LO) != oldTime) {
-                    PMMC.Timers.countDownAllTimers(GetRegister(SYSTEM_TIMER_LO)-oldTime);
+                    PMMC.Timers.countDownAllTimers((ushort)(GetRegister(SYSTEM_TIMER_LO)-oldTime));
                     // At most one interrupt is dispatched per instruction, always the
                     // lowest-numbered pending timer. The frame matches CALL with an argument count
                     // of 0, so a RETURN in the handler restores the interrupted PC, AP and FP.
@@ -836,13 +836,12 @@ namespace RemoteDisplay
 
         /// <summary>
         /// First fit, taken from the end of the chunk. A one-word size header sits just before the
-        /// returned address, so each block uses size + 1 units. Requesting exactly c.Size
-        /// underflows the chunk, because only size is checked against c.Size.
+        /// returned address, so each block uses size + 1 units.
         /// </summary>
         public UInt16 Alloc(UInt16 size)
         {
             foreach ( var c in _freeList ) {
-                if (c.Size >= size) {
+                if (c.Size > size) {
                     uint addr = c.Start + c.Size - size - 1;
                     c.Size -= (ushort)(size + 1);
                     WriteShortU(addr, size); // store size allocated
@@ -851,9 +850,12 @@ namespace RemoteDisplay
             }
             throw new OutOfMemoryException(String.Format("No memory to allocate {0:D} bytes", size));
         }
+        /// <summary>
+        /// Gives the block, with its header word, back to the front of the free list.
+        /// </summary>
         public void Free(Int32 addr)
         {
-
+            _freeList.Insert(0, new MemChunk((uint)(addr - 1), (uint)(ReadShortU((uint)(addr - 1)) + 1)));
         }      
         /// <summary>
         /// addr indexes a 128-entry array. Values outside 0-127 throw IndexOutOfRangeException.
