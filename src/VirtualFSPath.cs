@@ -52,7 +52,7 @@ namespace RemoteDisplay
 
         public void setRealPath(string realPath)
         {
-            this.realPath = regularPath(realPath);
+            this.realPath = realPath;
         }
 
         /// <summary>
