@@ -32,7 +32,7 @@ namespace RemoteDisplay.Tests
         public void ShowsWhatTheFlashAppPrintsAndStopsTheVMWhenClosed()
         {
             Directory.SetCurrentDirectory(StubDisk());
-            var form = new Form1();
+            var form = new Form1(null);
             form.Show();
             Pump(1500);
             Control screen = form.Controls[0];
@@ -52,7 +52,7 @@ namespace RemoteDisplay.Tests
         public void WithoutAFlashAppTheWindowOpensAndTheVMStops()
         {
             App.Folder(null);
-            using (var form = new Form1()) {
+            using (var form = new Form1(null)) {
                 form.Show();
                 Pump(200);
                 Assert.True(form.Visible);
