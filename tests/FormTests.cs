@@ -12,14 +12,14 @@ namespace RemoteDisplay.Tests
         /// <summary>
         /// The repository's stubs/disk folder.
         /// </summary>
-        public static string StubDisk()
+        internal static string StubDisk()
         {
             string dir = AppDomain.CurrentDomain.BaseDirectory;
             while (!Directory.Exists(Path.Combine(dir, "stubs"))) dir = Path.GetDirectoryName(dir);
             return Path.Combine(dir, "stubs", "disk");
         }
 
-        public static void Pump(int ms)
+        internal static void Pump(int ms)
         {
             var until = DateTime.Now.AddMilliseconds(ms);
             while (DateTime.Now < until) {
