@@ -207,8 +207,8 @@ namespace RemoteDisplay
         }
 
         /// <summary>
-        /// The stack begins one word past MemSize. DoReset later places the heap at DataStart +
-        /// StackSize, so it uses StackSize and not StackStart.
+        /// The stack begins one word past MemSize. DoReset later places the heap at StackStart +
+        /// StackSize, past the globals and the stack.
         /// </summary>
         public void Load(FileHeader header, BinaryReader data)
         {
@@ -268,7 +268,7 @@ namespace RemoteDisplay
             AP = SP;
             FP = SP;
             _freeList = new List<MemChunk>();
-            HeapStart = DataStart + StackSize;
+            HeapStart = StackStart + StackSize;
             _freeList.Add(new MemChunk((ushort)HeapStart, (ushort)(_mem.DataLength - HeapStart)));
 
             SetRegister(SYSTEM_TIMER_LO, 0);

@@ -57,13 +57,14 @@ namespace RemoteDisplay.Tests
         [Fact]
         public void AllocTakesTheHeaderWordAndFreeGivesTheBlockBack()
         {
-            // The heap is words 512 to 7199: 6688 words; each block takes one more for its header.
+            // The heap is words 529 to 7199, past the 16 globals, the spare word and the 512 stack
+            // words: 6671 words; each block takes one more for its header.
             var vm = Run(new App().Set(0, 0x03, 10).W(PUSHCW, 0xF004).Op(PUSHG, 0, CALL, 1, DROP)
-                .Set(1, 0x03, 10).Set(2, 0x03, 6676).Op(END));
+                .Set(1, 0x03, 10).Set(2, 0x03, 6659).Op(END));
             Assert.Equal(vm.ReadShortU(0), vm.ReadShortU(1));
-            Assert.Equal(513, vm.ReadShortU(2));
+            Assert.Equal(530, vm.ReadShortU(2));
 
-            vm = Run(new App().Set(0, 0x03, 6688).Op(PUSHAG, 1, PUSHC, 1, ASSIGN, END));
+            vm = Run(new App().Set(0, 0x03, 6671).Op(PUSHAG, 1, PUSHC, 1, ASSIGN, END));
             Assert.Equal(0, vm.ReadShortU(1));
         }
 
