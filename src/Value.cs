@@ -15,16 +15,16 @@ namespace RemoteDisplay
         public static Value operator +(Value v1, Value v2)
         {
 
-            // The remainder is by 65535, not 65536, so 65535 + 1 gives 1, and subtraction can
-            // leave a negative result.
-            int i = (v1.v + v2.v) % v_max;
+            // The remainder is by 65536, so 65535 + 1 gives 0. Subtraction can leave a negative
+            // result, which both views read in 16 bits.
+            int i = (v1.v + v2.v) % (v_max + 1);
             return new Value(i);
         }
 
         public static Value operator -(Value v1, Value v2)
         {
 
-            int i = (v1.v - v2.v) % v_max;
+            int i = (v1.v - v2.v) % (v_max + 1);
             return new Value(i);
         }
 

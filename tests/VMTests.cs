@@ -35,6 +35,13 @@ namespace RemoteDisplay.Tests
         }
 
         [Fact]
+        public void ValueWrapsAt65536()
+        {
+            Assert.Equal(0, (new Value(65535) + new Value(1)).Unsigned);
+            Assert.Equal(65535, (new Value(65535) - new Value(0)).Unsigned);
+        }
+
+        [Fact]
         public void StopsOnDivisionByZero()
         {
             var vm = Run(new App().Op(PUSHAG, 0, PUSHC, 1, ASSIGN, DROP, PUSHC, 1, PUSHC, 0, 15)
