@@ -360,12 +360,14 @@ namespace RemoteDisplay
                 if(GetRegister(SYSTEM_TIMER_LO) != oldTime) {
                     PMMC.Timers.countDownAllTimers((ushort)(GetRegister(SYSTEM_TIMER_LO)-oldTime));
                     // At most one interrupt is dispatched per instruction, always the
-                    // lowest-numbered pending timer. The frame matches CALL with an argument count
-                    // of 0, so a RETURN in the handler restores the interrupted PC, AP and FP.
+                    // lowest-numbered pending timer. The frame matches CALL, so a RETURN in the
+                    // handler restores the interrupted PC, AP and FP. There is no function-address
+                    // slot under it, so its argument count is 0xFFFF: RETURN then puts SP back
+                    // where the interrupt found it and drops the handler's result.
                     for(ushort i=0;i<8;i++) {
                         if(PMMC.Timers.checkInterrupt(i)) {
                             PMMC.Timers.clearInterrupt(i);
-                            ushort isrArgs = 0;
+                            ushort isrArgs = 0xFFFF;
                             ushort isrAddr = PMMC.Timers.getCallback(i);
                             ushort ap = (ushort)(SP - 1);
                             PushStackU(FP);
@@ -482,8 +484,8 @@ namespace RemoteDisplay
                     // 2 and AP = 0x120, SP becomes 0x11E, the slot that held the function address,
                     // and the return value is written there.
                     FP = savedFP;
-                    // Push the return value
-                    PushStackU(value);
+                    // Push the return value, unless the frame is an interrupt's (nArgs 0xFFFF)
+                    if(nArgs != 0xFFFF) PushStackU(value);
                     break;
                 }
                 // 11 TEST_GE

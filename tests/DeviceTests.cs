@@ -33,15 +33,17 @@ namespace RemoteDisplay.Tests
         [Fact]
         public void TimerHandlerRunsAfterItsTime()
         {
+            // The handler returns to code that holds g2's address on the stack, and g2 = 7 then.
             var app = new App().Dev(0x30, 0, 500, "h").Dev(0x30, 1, 100, "h1").Dev(0x30, 1, 0, "h1")
-                .Label("wait").W(JUMP, "wait")
-                .Label("h").Set(0, 0x01, 34).Op(END)
+                .Op(PUSHAG, 2).Label("wait").Op(PUSHG, 3).W(JFALSE, "wait").Op(PUSHC, 7, ASSIGN, END)
+                .Label("h").Set(0, 0x01, 34).Op(PUSHAG, 3, PUSHC, 1, ASSIGN, RETURN)
                 .Label("h1").Op(PUSHAG, 1, PUSHC, 1, ASSIGN, END);
             var watch = Stopwatch.StartNew();
             var vm = Run(app);
             Assert.InRange(watch.ElapsedMilliseconds, 500, 2000);
             Assert.InRange(vm.ReadShortU(0), 500, 1000);
             Assert.Equal(0, vm.ReadShortU(1));
+            Assert.Equal(7, vm.ReadShortU(2));
         }
 
         [Fact]
