@@ -223,6 +223,7 @@ namespace RemoteDisplay
         private void VMMain()
         {
             _timesliceWait = new AutoResetEvent(false);
+            if (_timesliceTimer != null) _timesliceTimer.Dispose(); // the timer of an earlier Start
             _timesliceTimer = new System.Timers.Timer();
             _timesliceTimer.Elapsed += _timesliceTimer_Elapsed;
             _timesliceTimer.Interval = 20;
@@ -236,6 +237,7 @@ namespace RemoteDisplay
                 catch (Exception e)
                 {
                     _running = false;
+                    Console.WriteLine("VM stopped: {0}", e.Message);
                 }
             }
 
