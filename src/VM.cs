@@ -31,6 +31,8 @@ namespace RemoteDisplay
         /// 16-bit halves.
         /// </summary>
         internal const ushort SYSTEM_TIMER_HI = 35;
+        // The argument count of an interrupt's frame, which has no function-address slot
+        private const ushort ISR_NARGS = 0xFFFF;
         // Internal registers
         private ushort PC;      // Program counter
         private ushort SP;      // Stack Pointer
@@ -364,12 +366,12 @@ namespace RemoteDisplay
                     // At most one interrupt is dispatched per instruction, always the
                     // lowest-numbered pending timer. The frame matches CALL, so a RETURN in the
                     // handler restores the interrupted PC, AP and FP. There is no function-address
-                    // slot under it, so its argument count is 0xFFFF: RETURN then puts SP back
+                    // slot under it, so its argument count is ISR_NARGS: RETURN then puts SP back
                     // where the interrupt found it and drops the handler's result.
                     for(ushort i=0;i<8;i++) {
                         if(PMMC.Timers.checkInterrupt(i)) {
                             PMMC.Timers.clearInterrupt(i);
-                            ushort isrArgs = 0xFFFF;
+                            ushort isrArgs = ISR_NARGS;
                             ushort isrAddr = PMMC.Timers.getCallback(i);
                             ushort ap = (ushort)(SP - 1);
                             PushStackU(FP);
@@ -486,8 +488,8 @@ namespace RemoteDisplay
                     // 2 and AP = 0x120, SP becomes 0x11E, the slot that held the function address,
                     // and the return value is written there.
                     FP = savedFP;
-                    // Push the return value, unless the frame is an interrupt's (nArgs 0xFFFF)
-                    if(nArgs != 0xFFFF) PushStackU(value);
+                    // Push the return value, unless the frame is an interrupt's
+                    if(nArgs != ISR_NARGS) PushStackU(value);
                     break;
                 }
                 // 11 TEST_GE
