@@ -30,7 +30,7 @@ namespace RemoteDisplay
         bool IsDataAddress(uint addr)
         {
 
-            return ((addr & 0x8000) == 0) ? true : false;
+            return (addr & 0x8000) == 0;
         }
 
         /* Private Methods for access of 15-bit aligned memory */

@@ -14,7 +14,7 @@ namespace RemoteDisplay
             // Visual styles must be enabled before any control is created, so this runs first.
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
-            Application.Run((Form)new Form1());
+            Application.Run(new Form1());
         }
     }
 }
