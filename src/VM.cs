@@ -37,7 +37,7 @@ namespace RemoteDisplay
         private ushort PC;      // Program counter
         private ushort SP;      // Stack Pointer
         private ushort FP;      // Frame pointer
-        private ushort AP;      // Arguement pointer
+        private ushort AP;      // Argument pointer
         private List<MemChunk> _freeList;
         private bool _running;
         private Thread _vmThread;
@@ -148,7 +148,7 @@ namespace RemoteDisplay
                 {
                     f.LoadFile(this.PMMC.Disk.appName, this);
                 }
-                catch(Exception e)
+                catch(Exception)
                 {
                     this.Stop();
                 }
@@ -187,7 +187,7 @@ namespace RemoteDisplay
                 _vmThread = new Thread(VMMain);
                 _vmThread.Start();
             }
-            catch(Exception e)
+            catch(Exception)
             {
                 
             }
@@ -371,13 +371,12 @@ namespace RemoteDisplay
                     for(ushort i=0;i<8;i++) {
                         if(PMMC.Timers.checkInterrupt(i)) {
                             PMMC.Timers.clearInterrupt(i);
-                            ushort isrArgs = ISR_NARGS;
                             ushort isrAddr = PMMC.Timers.getCallback(i);
                             ushort ap = (ushort)(SP - 1);
                             PushStackU(FP);
                             PushStackU(AP);
                             PushStackU(PC);
-                            PushStackU(isrArgs);
+                            PushStackU(ISR_NARGS);
                             FP = SP;
                             AP = ap;
                             PC = (ushort)(isrAddr | 0x8000);
@@ -431,7 +430,7 @@ namespace RemoteDisplay
                 case 3:
                     // Despite the W in its name, this opcode reads a single byte and zero-extends
                     // it.
-                    opArg1 = (UInt16)(ReadByte(PopStackU()));
+                    opArg1 = ReadByte(PopStackU());
                     PushStackU(opArg1);
                     break;
                 // 4 OR
@@ -472,7 +471,7 @@ namespace RemoteDisplay
                     // Get number of arguments passed
                     ushort nArgs = PopStackU();
                     // Get PC from stack
-                    PC = (UInt16)(PopStackU());
+                    PC = PopStackU();
                     // Get saved AP from stack
                     ushort savedAP = PopStackU();
                     // Get saved FP from stack
@@ -644,7 +643,7 @@ namespace RemoteDisplay
                 }
                 // OP_ALLOC 0x44
                 case (68):
-                    s1 = (Int16)(NextProgramByte());
+                    s1 = NextProgramByte();
                     // Locals are counted from FP, so ALLOC discards the four zero words that CALL
                     // pushed and allocates s1 fresh ones.
                     SP = FP; // Stack manipulation must start at top of stack to allow auto variables.
@@ -655,17 +654,17 @@ namespace RemoteDisplay
                 // OP_PUSHC 0x54
                 case (84):
                 // Push Anything
-                    PushStackU((ushort)NextProgramByte());
+                    PushStackU(NextProgramByte());
                     break;
                 // OP_PUSHC2 0x58
                 case (88):
                 //Push Short
-                    opArg1 = (UInt16)NextProgramShortU();
+                    opArg1 = NextProgramShortU();
                     PushStackU(opArg1);
                     break;
                 // OP_PUSHAC 0x64
                 case (100):
-                    opArg1 = (UInt16)NextProgramByte();
+                    opArg1 = NextProgramByte();
                     // Operand 6 also switches the disk to the flash app and reloads it, which
                     // requests a reset. Operand 0 instead performs a block copy.
                     if(opArg1 != 0) {
@@ -697,7 +696,7 @@ namespace RemoteDisplay
                     break;
                 // OP_PUSHL 0x84 (local byte)
                 case (132):
-                    opArg1 = (ushort)NextProgramByte();
+                    opArg1 = NextProgramByte();
                     opArg2 =  ReadShortU((ushort)(FP + opArg1));
                     PushStackU(opArg2);
                     break;
@@ -712,22 +711,22 @@ namespace RemoteDisplay
                     break;
                 // OP_PUSHAG 0xb4 (global byte)
                 case (180):
-                    offset = (uint)(DataStart + NextProgramByte());
+                    offset = DataStart + NextProgramByte();
                     PushStackU((ushort)offset);
                     break;
                 // OP_PUSHAG2 0xb8 (global short)
                 case (184):
-                    offset = (uint)(DataStart + NextProgramShortU());
+                    offset = DataStart + NextProgramShortU();
                     PushStackU((ushort)offset);
                     break;
                 // OP_PUSHG 0xc4 (global byte)
                 case (196):
-                    offset = (uint)(DataStart + NextProgramByte());
+                    offset = DataStart + NextProgramByte();
                     PushStackU(ReadShortU(offset));
                     break;
                 // OP_PUSHG2 0xc8 (global short)
                 case (200):
-                    offset = (uint)(DataStart + NextProgramShortU());
+                    offset = DataStart + NextProgramShortU();
                     PushStackU(ReadShortU(offset));
                     break;
                 // OP_JUMP 0xd8
