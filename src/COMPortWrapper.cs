@@ -49,7 +49,7 @@ namespace RemoteDisplay
         {
             port.Close();
         }
-        public int getBytestToRead()
+        public int getBytesToRead()
         {
             return port.IsOpen ? port.BytesToRead : 0;
         }

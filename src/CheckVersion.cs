@@ -35,7 +35,7 @@ namespace RemoteDisplay
 
         }
 
-        public void lookForRespondse()
+        public void lookForResponse()
         {
             ushort data = _vm.PMMC.Com.serin();
             while (data != 0xFFFE)
@@ -54,13 +54,13 @@ namespace RemoteDisplay
                     
                     receiveIndex++;
                     if (receiveIndex == dataReceivedBuffer.Length)
-                        parceResponds();
+                        parseResponse();
                 }
                 data = _vm.PMMC.Com.serin();
             }
         }
 
-        void parceResponds()
+        void parseResponse()
         {
 
             if ((dataReceivedBuffer[2] == 'A') && (dataReceivedBuffer[3] == 0))

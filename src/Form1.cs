@@ -30,7 +30,7 @@ namespace RemoteDisplay
                 Stopwatch sw = Stopwatch.StartNew();
                 while (!check.foundVersion && sw.ElapsedMilliseconds < 2000) {
                     Thread.Sleep(20);
-                    check.lookForRespondse();
+                    check.lookForResponse();
                 }
                 if (check.foundVersion) {
                     check.packageNotFound = !vm.PMMC.Disk.usePackage(check.getPackageName());

@@ -98,7 +98,7 @@ namespace RemoteDisplay.PMMC
         }
         public UInt16 Count()
         {
-            return (UInt16)port.getBytestToRead();
+            return (UInt16)port.getBytesToRead();
         }
 
     }
