@@ -32,7 +32,7 @@ namespace RemoteDisplay.Tests
         {
             code.Add((byte)op);
             if (word is string) fixups.Add(new KeyValuePair<int, string>(code.Count, (string)word));
-            int w = word is string ? 0 : (int)word;
+            int w = word is string ? 0 : Convert.ToInt32(word);
             return Op(w & 0xFF, w >> 8);
         }
         public App Label(string name)

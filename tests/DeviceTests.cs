@@ -36,7 +36,7 @@ namespace RemoteDisplay.Tests
             // The handler returns to code that holds g2's address on the stack, and g2 = 7 then.
             var app = new App().Dev(0x30, 0, 500, "h").Dev(0x30, 1, 100, "h1").Dev(0x30, 1, 0, "h1")
                 .Op(PUSHAG, 2).Label("wait").Op(PUSHG, 3).W(JFALSE, "wait").Op(PUSHC, 7, ASSIGN, END)
-                .Label("h").Set(0, 0x01, 34).Op(PUSHAG, 3, PUSHC, 1, ASSIGN, RETURN)
+                .Label("h").Set(0, 0x01, VM.SYSTEM_TIMER_LO).Op(PUSHAG, 3, PUSHC, 1, ASSIGN, RETURN)
                 .Label("h1").Op(PUSHAG, 1, PUSHC, 1, ASSIGN, END);
             var watch = Stopwatch.StartNew();
             var vm = Run(app);
@@ -49,7 +49,7 @@ namespace RemoteDisplay.Tests
         [Fact]
         public void RandomWordsAndRegisters()
         {
-            var vm = Run(new App().Set(0, 0x00).Set(1, 0x01, 33).Set(2, 0x00)
+            var vm = Run(new App().Set(0, 0x00).Set(1, 0x01, VM.RANDOM_HI).Set(2, 0x00)
                 .Dev(0x02, 40, 1234).Set(3, 0x01, 40).Op(END));
             Assert.Equal(vm.ReadShortU(1), vm.ReadShortU(0));
             Assert.NotEqual(vm.ReadShortU(0), vm.ReadShortU(2));
