@@ -88,21 +88,21 @@ namespace RemoteDisplay
             foundVersion = false;
 
             _vm.PMMC.Com.Init();
-            byte[] temp;
+            byte[] request;
             
             /**create request**/
-            temp = new byte[6+1];
+            request = new byte[6+1];
 
-            temp[0] = 0xF0;
-            temp[1] = 4;            
-            temp[2] = 0;//Command Type
-            temp[3] = 0x40;//Queue == 64;
-            temp[4] = 0x00;
-            temp[5] = 0x00;
-            temp[6] = 0x00;
+            request[0] = 0xF0;
+            request[1] = 4;            
+            request[2] = 0;//Command Type
+            request[3] = 0x40;//Queue == 64;
+            request[4] = 0x00;
+            request[5] = 0x00;
+            request[6] = 0x00;
 
-            for (int i = 0; i < temp.Length; i++)
-                _vm.PMMC.Com.serout(temp[i]);
+            for (int i = 0; i < request.Length; i++)
+                _vm.PMMC.Com.serout(request[i]);
         }
 
         public string getOEMName()
